@@ -44,7 +44,7 @@ namespace Callouts
 
             // Only a public instance method2 is found; a private or static one gives null here.
             MethodInfo methodInfo = sample.GetType().GetMethod("method2", BindingFlags.Instance | BindingFlags.Public);
-            methodInfo.Invoke(sample, new object[] { 10, b });
+            methodInfo.Invoke(sample, new object[] { a, b });
                 
             endTime = DateTime.UtcNow;
             e_time = (endTime - baseTime).Ticks / 10000;
@@ -66,12 +66,14 @@ namespace Callouts
 
 
    /// <summary>
-   /// Logs the entry and returns null; the wrapped request is not run from here.
+   /// Logs the entry, then runs the wrapped request through the public ProcessRequestAsync of a1
+   /// and returns its result.
    /// </summary>
    public static Object ProcessRequestAsync(Object a1, Object a2, int opCode, int mdToken, long functionInfo)
         {
             ProfilerHelper.Log(ProfilerHelper.LogLevel.Error, "Inside the wrapper of processRequestAsync", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/CoreCallout.cs", 53,  "ProcessRequestAsync");
-           return null;         
+            MethodInfo methodInfo = a1.GetType().GetMethod("ProcessRequestAsync", BindingFlags.Instance | BindingFlags.Public);
+           return methodInfo.Invoke(a1, new object[] { a2 });
         }
     }
 }

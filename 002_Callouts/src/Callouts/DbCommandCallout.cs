@@ -20,8 +20,8 @@ namespace Callouts
         private const string CalloutName = "DbCommandCallout";
 
         /// <summary>
-        /// The behavior value arrives as an int and is cast to CommandBehavior. This wrapper
-        /// returns null in every case.
+        /// The behavior value arrives as an int and is cast to CommandBehavior. The reader runs
+        /// between the two guarded reporting blocks and is returned to the caller.
         /// </summary>
         public static object ExecuteDbDataReader(object @this, int behavior, int opCode, int mdToken, int functionInfo)
         {
@@ -70,6 +70,8 @@ namespace Callouts
               }
             }
 
+            DbDataReader reader = command.ExecuteReader(enumBehavior);
+
             try{
                   endTime = DateTime.UtcNow;
                   e_time = ( endTime - baseTime).Ticks / 10000;
@@ -81,7 +83,7 @@ namespace Callouts
                  // With no thread data, no end event is sent.
                  if(tlsData == IntPtr.Zero)
                   {
-                    return null;
+                    return reader;
                   }
 
                         int cbTableSizeValue = 0;
@@ -97,7 +99,7 @@ namespace Callouts
                           ProfilerHelper.Log(ProfilerHelper.LogLevel.Error, "Exception in : " + ee.Message + "------line no=" + lNumber, "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/DbCommandCallout.cs",154, "ExecuteDbDataReader");
                     
                     }
-              return null;
+              return reader;
         }
 
         /// <summary>

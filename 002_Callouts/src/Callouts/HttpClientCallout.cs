@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using ILRewriteProfilerHelper;
 namespace Callouts
 {
+    using ProfilerHelper = ILRewriteProfilerHelper.ProfilerHelper;
+
     public static class HttpClientCallout
     {
         private const string CalloutName = "HttpClient";

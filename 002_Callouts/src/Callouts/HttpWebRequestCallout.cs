@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 using ILRewriteProfilerHelper;
 namespace Callouts
 {
+    using ProfilerHelper = ILRewriteProfilerHelper.ProfilerHelper;
+
   /// <summary>
   /// Static wrappers that stand in for HttpWebRequest calls: each reports an entry event, runs the
   /// real call, then reports an exit event with the elapsed milliseconds.

@@ -6,6 +6,8 @@ using System.Diagnostics;
 using ILRewriteProfilerHelper;
 namespace Callouts
 {
+    using ProfilerHelper = ILRewriteProfilerHelper.ProfilerHelper;
+
   /// <summary>
   /// Wrappers for IDbCommand execution that report the command text on entry and the duration on
   /// exit.

@@ -4,6 +4,8 @@ using System.Threading;
 using ILRewriteProfilerHelper;
 namespace Callouts
 {
+    using ProfilerHelper = ILRewriteProfilerHelper.ProfilerHelper;
+
   /// <summary>
   /// Wrapper for a document-store operation's Execute, invoked by reflection so that no
   /// compile-time reference to the driver is needed.

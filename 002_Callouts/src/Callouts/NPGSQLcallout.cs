@@ -5,6 +5,8 @@ using System.Diagnostics;
 using ILRewriteProfilerHelper;
 namespace Callouts
 {
+    using ProfilerHelper = ILRewriteProfilerHelper.ProfilerHelper;
+
   /// <summary>
   /// Wrapper for NpgsqlCommand.ExecuteReader, invoked by reflection.
   /// </summary>

@@ -16,21 +16,21 @@ namespace Callouts
 		/// </summary>
 		public static object ExecuteReader(object This, Int32 opCode, Int32 mdToken, Int32 functionInfo)
         {
-            ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "Inside wrapper for ExecuteReader.");
+            ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "Inside wrapper for ExecuteReader.");
             Type currentClass = This.GetType();
 			long delta = 0;
             UInt64 functionId = 0;
             long start = 0;
             long end = 0;
             DateTime epochStart = new DateTime(1970, 1, 1, 0, 0, 0);
-			ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "After initialization in Wrapper of ExecuteReader.");
+			ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "After initialization in Wrapper of ExecuteReader.");
             try
             {
 				functionId = (UInt64)functionInfo;
 				delta = ILRewriteProfilerHelper.NativeMethods.isCallOut(functionId);
-				ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "Callout is "+delta);
+				ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "Callout is "+delta);
                 var tlsData = ILRewriteProfilerHelper.ProfilerHelper.HelperThreadLocal.getTlsData();
-				ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG,"After getting tlsdata in Wrapper of ExecuteReader.");
+				ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG,"After getting tlsdata in Wrapper of ExecuteReader.");
 				// A zero result skips the start report, so start stays 0 and the later duration
 				// equals the full epoch time in milliseconds.
 				if (delta != 0)
@@ -60,41 +60,41 @@ namespace Callouts
                 if (currLogLevel >= 0)
                 {
                     int lineno = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-                    ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "Exception in : " + e.Message + "-----line no=" + lineno);
+                    ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "Exception in : " + e.Message + "-----line no=" + lineno);
                 }
             }
-            ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "Before target method call of ExecuteReader");
+            ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "Before target method call of ExecuteReader");
 			Object result = null;
             // Looked up by name with NonPublic|Instance only, so a public ExecuteReader overload
             // is never matched; if nothing matches, result stays null and null is returned.
             MethodInfo currMethod = currentClass.GetMethod("ExecuteReader", BindingFlags.NonPublic | BindingFlags.Instance);
             if (currMethod!=null)
             {
-                ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "currMethod not null.");
+                ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "currMethod not null.");
                 // Exceptions from the target arrive wrapped in TargetInvocationException and are
                 // not caught here.
                 result=currMethod.Invoke(This, new object[] { });
             }
             else
             {
-                ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "currMethod is definitely null.");                
+                ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "currMethod is definitely null.");                
             }
 
-            ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "After target method call of ExecuteReader");
+            ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "After target method call of ExecuteReader");
             try
             {
                 DateTime currentTime = DateTime.UtcNow;
                 end = (currentTime.Ticks - epochStart.Ticks) / TimeSpan.TicksPerMillisecond;
                 long duration = end - start;
 				var tlsData = ILRewriteProfilerHelper.ProfilerHelper.HelperThreadLocal.getTlsData();
-				ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG,"After getting tlsdata in Wrapper of ExecuteReader.");
+				ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG,"After getting tlsdata in Wrapper of ExecuteReader.");
                 // The end report is sent even when the start report was skipped or failed.
                 ILRewriteProfilerHelper.NativeMethods.SendToNDC_BridgeCore(tlsData, functionId, 1, ILRewriteProfilerHelper.ProfilerHelper.ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
             }
             catch (Exception e)
             {
                 int lineno = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
-                ILRewriteProfilerHelper.ProfilerHelper.Log(Util.Logging.LOGGING_LEVEL.DEBUG, "Exception in : " + e.Message + "------line no=" + lineno);
+                ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "Exception in : " + e.Message + "------line no=" + lineno);
             }
             return result;
         }

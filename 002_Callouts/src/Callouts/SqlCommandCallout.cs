@@ -11,6 +11,8 @@ using Microsoft.AspNetCore;
 
 namespace Callouts
 {
+    using ProfilerHelper = ILRewriteProfilerHelper.ProfilerHelper;
+
     public static class SqlCommandCallout
     {
         /// <summary>
@@ -363,8 +365,9 @@ namespace Callouts
         }
 
         /// <summary>
-        /// The start and end events are reported in the same way as the other wrappers. res starts
-        /// as null and is returned as null.
+        /// The start and end events are reported in the same way as the other wrappers. The
+        /// non-public ExecuteReader that takes a CommandBehavior runs in between, and its reader is
+        /// returned.
         /// </summary>
         public static object ExecuteReaderWithBehavior(object @this, int cmdBehavior, int opCode, int mdToken, int functionInfo)
         {
@@ -423,6 +426,11 @@ namespace Callouts
 
             try
             {
+                System.Reflection.MethodInfo currMethod = @type.GetMethod("ExecuteReader", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new Type[] { typeof(System.Data.CommandBehavior) }, null);
+                if (currMethod != null)
+                    res = currMethod.Invoke(@this, new object[] { (System.Data.CommandBehavior)cmdBehavior });
+                else
+                    ProfilerHelper.Log(0, "Invoked method for ExecuteReader is null.");
             }
             catch (Exception e)
             {

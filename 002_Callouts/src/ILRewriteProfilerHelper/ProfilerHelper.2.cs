@@ -55,7 +55,7 @@ namespace ILRewriteProfilerHelper
         [ThreadStatic]
         private static LocalDataStoreSlot helperDepthSlot = null;
         private static LocalDataStoreSlot stackTraceFlagSlot = null;
-        private static LocalDataStoreSlot httpReqRespFlagSlot = null;
+        private static LocalDataStoreSlot httpReqRespFlagSlot = Thread.GetNamedDataSlot("httpReqRespFlag");
 
         /// <summary>
         /// Per-thread holder for a response object and its type code.

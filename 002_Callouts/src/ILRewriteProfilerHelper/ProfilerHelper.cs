@@ -152,6 +152,8 @@ namespace ILRewriteProfilerHelper
                                             break;
 
                                         string args = (string)args1; 
+                                        if (!string.IsNullOrEmpty(args))
+                                            NativeMethods.dumpLogMessage_Bridge(tlsData, args);
                                     }
                                     break;
 
