@@ -7,7 +7,7 @@ using System.Data.Common;
 using System.Net;
 using System.Runtime.InteropServices;
 using Callouts;
-using ILRewriteProfilerHelper;
+using Hooks = ILRewriteProfilerHelper.ProfilerHelper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
 
@@ -31,12 +31,15 @@ context.Request.Path = "/orders/42";
 context.Request.Headers["CavNDFPInstance"] = "upstream-7";
 HostingContext hosting = new HostingContext { HttpContext = context };
 
-ProfilerHelper.MgdEnteredFunction64(0, ProcessRequestAsync, Now(), null, hosting, null, null, null);
+Hooks.MgdEnteredFunction64(0, ProcessRequestAsync, Now(), null, hosting, null, null, null);
 
 HttpClient client = new HttpClient();
 HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/ping");
-var response = await (Task<HttpResponseMessage>)HttpClientCallout.SendAsync(client, request, 0, 0, (int)HttpClientSendAsync);
-Console.WriteLine($"HTTP {(int)response.StatusCode}: {await response.Content.ReadAsStringAsync()}");
+// Waited for on this thread, which keeps working for the transaction; the wrapper's own end
+// record comes from the thread that resumes after its await, which a profiler ties to the
+// transaction through its thread-pool hooks (not played here).
+var response = ((Task<HttpResponseMessage>)HttpClientCallout.SendAsync(client, request, 0, 0, (int)HttpClientSendAsync)).GetAwaiter().GetResult();
+Console.WriteLine($"HTTP {(int)response.StatusCode}: {response.Content.ReadAsStringAsync().GetAwaiter().GetResult()}");
 
 using (SqliteConnection connection = new SqliteConnection("Data Source=:memory:"))
 {
@@ -50,9 +53,9 @@ using (SqliteConnection connection = new SqliteConnection("Data Source=:memory:"
 
 context.Response.StatusCode = 200;
 context.Response.Headers["Content-Type"] = "text/plain";
-ProfilerHelper.MgdExitedFunction32(0, (int)ProcessRequestAsync, LowInt64(Environment.CurrentManagedThreadId), null, hosting, null, null, null);
-ProfilerHelper.MgdEnteredFunction64(0, DisposeContext, Now(), null, hosting, null, null, null);
-ProfilerHelper.MgdExitedFunction32(0, (int)DisposeContext, LowInt64(Environment.CurrentManagedThreadId), null, hosting, null, null, null);
+Hooks.MgdExitedFunction32(0, (int)ProcessRequestAsync, LowInt64(Environment.CurrentManagedThreadId), null, hosting, null, null, null);
+Hooks.MgdEnteredFunction64(0, DisposeContext, Now(), null, hosting, null, null, null);
+Hooks.MgdExitedFunction32(0, (int)DisposeContext, LowInt64(Environment.CurrentManagedThreadId), null, hosting, null, null, null);
 Console.WriteLine("request transaction done");
 
 static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1000;
