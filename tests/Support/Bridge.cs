@@ -19,24 +19,27 @@ public sealed class Bridge
     private static readonly object Sync = new();
     private static IntPtr lowPage = IntPtr.Zero;
     private static int lowUsed;
+    private static string lastOutPath;
 
     public string OutPath { get; }
-
-    static Bridge()
-    {
-        setenv("NDBRIDGE_PROFILE", Path.Combine(AppContext.BaseDirectory, "profile.txt"), 1);
-    }
 
     private Bridge(string outPath)
     {
         OutPath = outPath;
     }
 
-    /// <summary>Sends the stand-in's records to a new file from now on.</summary>
-    public static Bridge Capture()
+    /// <summary>
+    /// Loads the named profile (profiles/NAME.txt) and sends the stand-in's records to a new
+    /// file from now on. Function ids must be unique across profiles: the helper caches them.
+    /// </summary>
+    public static Bridge Capture(string profile)
     {
+        setenv("NDBRIDGE_PROFILE", Path.Combine(AppContext.BaseDirectory, "profiles", profile + ".txt"), 1);
         string path = Path.Combine(Path.GetTempPath(), "ndbridge-" + Guid.NewGuid().ToString("N") + ".out");
         setenv("NDBRIDGE_OUT", path, 1);
+        if (lastOutPath != null)
+            File.Delete(lastOutPath);
+        lastOutPath = path;
         return new Bridge(path);
     }
 
