@@ -111,11 +111,11 @@ namespace Callouts
 
             object res = null;
 
-            // The real method is found by name as a non-public instance member on the runtime type
-            // of @this. If more than one non-public overload has this name, GetMethod throws
-            // AmbiguousMatchException. If none is found, res stays null and the start and end
-            // events are still reported.
-            System.Reflection.MethodInfo currMethod = @type.GetMethod("RunExecuteReader", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            // The real method is the non-public instance RunExecuteReader of the runtime type of
+            // @this that takes the four arguments above; the driver has other overloads of that
+            // name. If none is found, res stays null and the start and end events are still
+            // reported.
+            System.Reflection.MethodInfo currMethod = @type.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(m => m.Name == "RunExecuteReader" && m.GetParameters().Length == 4);
 
             if (currMethod != null)
             {

@@ -416,10 +416,10 @@ namespace ILRewriteProfilerHelper
                                             ND_BE_NAME = "";
                                         }
                                     } else if (strFunctionName.EndsWith("Microsoft.Data.SqlClient.SqlCommand.RunExecuteReader") || strFunctionName.EndsWith("Microsoft.Data.SqlClient.SqlCommand.ExecuteReader") || strFunctionName.EndsWith("System.Data.SqlClient.SqlCommand.InternalExecuteNonQuery")) {
-                                        // The hash code of args1 is sent as an extra handle, so
-                                        // the collector can relate this command exit to other
-                                        // events that carry the same handle.
-                                        int handle = args1.GetHashCode();
+                                        // The command's hash code is sent as an extra handle, so
+                                        // the collector can relate this command exit to the entry
+                                        // that carried the same handle.
+                                        int handle = args0.GetHashCode();
                                         IntPtr lpnd_cookie = NativeMethods.SendToNDC_BridgeCore(tlsData, (uint)uniqueFunctionInfo, 1, ND_BE_NAME, -1, endTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, childThreadId, (int)handle);
                                         strspan = Marshal.PtrToStringAnsi(lpnd_cookie);
        
