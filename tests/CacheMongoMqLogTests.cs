@@ -32,22 +32,22 @@ public class CacheMongoMqLogTests
         Bridge bridge = Bridge.Capture("data");
         IDistributedCache cache = new MemoryDistributedCache(Options.Create(new MemoryDistributedCacheOptions()));
         string backend = null;
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
         {
-            Agent.Enter(2047, "cache1:6379,ssl=false");
-            Agent.Exit(2047, "cache1:6379,ssl=false");
+            Host.Enter(2047, "cache1:6379,ssl=false");
+            Host.Exit(2047, "cache1:6379,ssl=false");
             backend = PH.ND_BE_NAME;
             foreach (int id in new[] { 2040, 2041, 2042, 2043 })
-                Agent.Enter(id, null, "user:7", "Ann");
+                Host.Enter(id, null, "user:7", "Ann");
             foreach (int id in new[] { 2044, 2045, 2046 })
-                Agent.Enter(id, cache, "user:7");
-            Agent.Exit(2044, cache, "user:7");
+                Host.Enter(id, cache, "user:7");
+            Host.Exit(2044, cache, "user:7");
         });
 
         Assert.Equal("cache1", backend);
-        string[] labels = new[] { 2040, 2041, 2042, 2043, 2044, 2045, 2046 }.Select(id => Assert.Single(Agent.Sent(bridge, id), s => s.Item1 == "0").Item2).ToArray();
+        string[] labels = new[] { 2040, 2041, 2042, 2043, 2044, 2045, 2046 }.Select(id => Assert.Single(Host.Sent(bridge, id), s => s.Item1 == "0").Item2).ToArray();
         Assert.Equal(new[] { "GET", "SET", "SET_ASYNC", "GET_ASYNC", "GET", "SET", "GET_ASYNC" }, labels);
-        Assert.Contains(("1", "cache1"), Agent.Sent(bridge, 2044));
+        Assert.Contains(("1", "cache1"), Host.Sent(bridge, 2044));
     }
 
     [Fact]
@@ -56,19 +56,19 @@ public class CacheMongoMqLogTests
         Bridge bridge = Bridge.Capture("data");
         IMongoCollection<BsonDocument> orders = new MongoClient("mongodb://127.0.0.1:27017").GetDatabase("shop").GetCollection<BsonDocument>("orders");
         string backend = null;
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
         {
-            Agent.Enter(2050, "mongodb://mongo1:27017");
+            Host.Enter(2050, "mongodb://mongo1:27017");
             backend = PH.ND_BE_NAME;
             foreach (int id in new[] { 2051, 2052, 2053, 2054 })
-                Agent.Enter(id, orders, new BsonDocument("n", 1));
-            Agent.Exit(2051, orders);
+                Host.Enter(id, orders, new BsonDocument("n", 1));
+            Host.Exit(2051, orders);
         });
 
         Assert.StartsWith("NA|mongo1|27017|NA|", backend);
-        Assert.Equal(new[] { ("0", "shop.orders_INSERT"), ("1", backend) }, Agent.Sent(bridge, 2051));
+        Assert.Equal(new[] { ("0", "shop.orders_INSERT"), ("1", backend) }, Host.Sent(bridge, 2051));
         Assert.Equal(new[] { "shop.orders_REPLACE", "shop.orders_UPDATE", "shop.orders_DELETE" },
-            new[] { 2052, 2053, 2054 }.Select(id => Assert.Single(Agent.Sent(bridge, id)).Item2));
+            new[] { 2052, 2053, 2054 }.Select(id => Assert.Single(Host.Sent(bridge, id)).Item2));
     }
 
     [Fact]
@@ -77,11 +77,11 @@ public class CacheMongoMqLogTests
         Bridge bridge = Bridge.Capture("data");
         PH.ND_BE_NAME = "NA|mongo1|27017|NA|shop|NA|NA|NA|NA|NA";
         object result = null;
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
             result = MongoDBCallout.Execute(new OperationDouble(), "conn-1", new CancellationTokenSource().Token, 0, 0, 2055));
 
         Assert.Equal("ran on conn-1, cancellable", result);
-        Assert.Equal(new[] { ("0", ""), ("1", PH.ND_BE_NAME) }, Agent.Sent(bridge, 2055));
+        Assert.Equal(new[] { ("0", ""), ("1", PH.ND_BE_NAME) }, Host.Sent(bridge, 2055));
     }
 
     [Fact]
@@ -89,27 +89,27 @@ public class CacheMongoMqLogTests
     {
         Bridge bridge = Bridge.Capture("data");
         ChannelDouble channel = new ChannelDouble();
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
         {
-            Agent.Enter(2060, channel, "orders", "new");
-            Agent.Exit(2060, channel, "orders", "new");
-            Agent.Enter(2061, channel, "orders-queue");
-            Agent.Exit(2061, channel, "orders-queue");
+            Host.Enter(2060, channel, "orders", "new");
+            Host.Exit(2060, channel, "orders", "new");
+            Host.Enter(2061, channel, "orders-queue");
+            Host.Exit(2061, channel, "orders-queue");
         });
 
         Assert.Equal(new[] { "mq1:5672", "mq1:5672" }, bridge.Records("getCallOutInfoHeader").Select(r => r["backendName"]));
         foreach (int id in new[] { 2060, 2061 })
-            Assert.Equal(new[] { ("0", ""), ("1", "mq1:5672") }, Agent.Sent(bridge, id));
+            Assert.Equal(new[] { ("0", ""), ("1", "mq1:5672") }, Host.Sent(bridge, id));
     }
 
     [Fact]
     public void LogApi_DumpsTheTextAtTheProfilesArgumentPosition()
     {
         Bridge bridge = Bridge.Capture("data");
-        string fp = Agent.InTransaction(() =>
+        string fp = Host.InTransaction(() =>
         {
-            Agent.Enter(2070, "logger", "order 7 shipped", "third");         // profile: position 2
-            Agent.Enter(2071, "logger", "second", "third", "fourth", "audit: ok"); // profile: position 5
+            Host.Enter(2070, "logger", "order 7 shipped", "third");         // profile: position 2
+            Host.Enter(2071, "logger", "second", "third", "fourth", "audit: ok"); // profile: position 5
         });
 
         Assert.Equal(new[] { (fp, "order 7 shipped"), (fp, "audit: ok") },
@@ -120,7 +120,7 @@ public class CacheMongoMqLogTests
     public void LoggerLogfile_DumpsItsSecondArgument()
     {
         Bridge bridge = Bridge.Capture("data");
-        string fp = Agent.InTransaction(() => Agent.Enter(2072, "logger", "disk almost full"));
+        string fp = Host.InTransaction(() => Host.Enter(2072, "logger", "disk almost full"));
 
         var dump = Assert.Single(bridge.Records("dumpLogMessage_Bridge"));
         Assert.Equal((fp, "disk almost full"), (dump["fp"], dump["message"]));
@@ -139,11 +139,11 @@ public class CacheMongoMqLogTests
     {
         Bridge bridge = Bridge.Capture("data");
         Exception thrown = Thrown();
-        string fp = Agent.InTransaction(() =>
+        string fp = Host.InTransaction(() =>
         {
-            Agent.Enter(2080, "manager", thrown, "policy");
+            Host.Enter(2080, "manager", thrown, "policy");
             Bridge.Setting("NDBRIDGE_STACK_TRACE", "0");
-            try { Agent.Enter(2080, "manager", thrown, "policy"); }
+            try { Host.Enter(2080, "manager", thrown, "policy"); }
             finally { Bridge.Setting("NDBRIDGE_STACK_TRACE", "1"); }
         });
 

@@ -2,6 +2,7 @@ using System.Data;
 using System.Data.Common;
 using Callouts;
 using Microsoft.Data.Sqlite;
+using Tests.Support;
 using Xunit;
 using PH = ILRewriteProfilerHelper.ProfilerHelper;
 
@@ -82,7 +83,7 @@ public sealed class SqlCalloutTests : IDisposable
     private void AssertStartAndEnd(params (int id, string startText)[] calls)
     {
         foreach (var (id, startText) in calls)
-            Assert.Equal(new[] { ("0", startText), ("1", PH.ND_BE_NAME) }, Agent.Sent(bridge, id));
+            Assert.Equal(new[] { ("0", startText), ("1", PH.ND_BE_NAME) }, Host.Sent(bridge, id));
     }
 
     [Fact]
@@ -90,7 +91,7 @@ public sealed class SqlCalloutTests : IDisposable
     {
         const string update = "UPDATE t SET name = upper(name)", count = "SELECT count(*) FROM t", names = "SELECT name FROM t ORDER BY id";
         object affected = null, scalar = null, rows = null;
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
         {
             affected = DbCommandCallout.ExecuteNonQuery(Command(update), 0, 0, 2021);
             scalar = DbCommandCallout.ExecuteScalar(Command(count), 0, 0, 2022);
@@ -99,7 +100,7 @@ public sealed class SqlCalloutTests : IDisposable
 
         Assert.Equal((2, 2L, "ANN,BOB"), (affected, scalar, rows));
         AssertStartAndEnd((2021, update), (2022, count));
-        Assert.Equal(new[] { ("0", ""), ("1", "") }, Agent.Sent(bridge, 2020));
+        Assert.Equal(new[] { ("0", ""), ("1", "") }, Host.Sent(bridge, 2020));
     }
 
     [Fact]
@@ -107,7 +108,7 @@ public sealed class SqlCalloutTests : IDisposable
     {
         const string insert = "INSERT INTO t VALUES (3, 'Cy')", names = "SELECT name FROM t ORDER BY id";
         object affected = null, rows = null;
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
         {
             affected = IDbCommandCallout.ExecuteNonQuery(Command(insert), 0, 0, 2024);
             rows = Names(IDbCommandCallout.ExecuteReader(Command(names), 0, 0, 2023));
@@ -124,7 +125,7 @@ public sealed class SqlCalloutTests : IDisposable
         SqlCommandDouble run = new SqlCommandDouble(Command(names));
         SqlBehaviorCommandDouble withBehavior = new SqlBehaviorCommandDouble(Command(names));
         List<object> results = new List<object>();
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
         {
             results.Add(Names(SqlCommandCallout.RunExecuteReader(run, (int)CommandBehavior.SingleResult, 1, false, "ExecuteReader", 0, 0, 2025)));
             results.Add(SqlCommandCallout.ExecuteScalar(new SqlCommandDouble(Command(count)), 0, 0, 2026));
@@ -144,7 +145,7 @@ public sealed class SqlCalloutTests : IDisposable
     {
         const string names = "SELECT name FROM t ORDER BY id";
         object npgsql = null, oracle = null;
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
         {
             npgsql = Names(NpgsqlCallout.ExecuteReader(new NpgsqlCommandDouble(Command(names)), 0, 0, 2030));
             oracle = Names(OracleCommandCallout.ExecuteReader(new OracleCommandDouble(Command(names)), 0, 0, 2031));

@@ -9,36 +9,6 @@ using PH = ILRewriteProfilerHelper.ProfilerHelper;
 
 namespace Tests;
 
-/// <summary>Calls the hooks as rewritten IL does, inside a transaction of the data profile (ids 2000-2999).</summary>
-internal static class Agent
-{
-    public static void Enter(long id, object a0 = null, object a1 = null, object a2 = null, object a3 = null, object a4 = null) =>
-        PH.MgdEnteredFunction64(0, id, 1, a0, a1, a2, a3, a4);
-
-    public static void Exit(int id, object a0 = null, object a1 = null, object a2 = null) =>
-        PH.MgdExitedFunction32(0, id, Bridge.LowInt64(7), a0, a1, a2, null, null);
-
-    /// <summary>
-    /// Runs body in a transaction opened by an FPNAME entry and released by a STOP_FP exit;
-    /// returns the transaction id the records carry.
-    /// </summary>
-    public static string InTransaction(Action body)
-    {
-        Enter(2001);
-        IntPtr fp = PH.HelperThreadLocal.getTlsData();
-        Assert.NotEqual(IntPtr.Zero, fp);
-        try { body(); }
-        finally { Exit(2002); }
-        Assert.Equal(IntPtr.Zero, PH.HelperThreadLocal.getTlsData());
-        return ((long)fp).ToString();
-    }
-
-    /// <summary>SendToNDC records of one function id, as (eventType, text).</summary>
-    public static List<(string, string)> Sent(Bridge bridge, int id) =>
-        bridge.Records("SendToNDC_BridgeCore").Where(r => r["functionId"] == id.ToString())
-            .Select(r => (r["eventType"], r["text"])).ToList();
-}
-
 public class SqlHookTests
 {
     private static readonly string LongSql = "SELECT name FROM t WHERE id = @id AND name = @name -- " + new string('x', 3000);
@@ -67,10 +37,10 @@ public class SqlHookTests
             (2015, Prepared(new NpgsqlCommand(), "@"), "@id=7,@name=Ann"),
             (2017, Prepared(new OracleCommand(), ""), "id=7,name=Ann"),
         };
-        string fp = Agent.InTransaction(() =>
+        string fp = Host.InTransaction(() =>
         {
             foreach (var c in cases)
-                Agent.Enter(c.id, c.command);
+                Host.Enter(c.id, c.command);
         });
 
         foreach (var c in cases)
@@ -86,25 +56,25 @@ public class SqlHookTests
         Bridge bridge = Bridge.Capture("data");
         List<string> names = new List<string>();
         SqlCommand select = new SqlCommand("SELECT 1");
-        Agent.InTransaction(() =>
+        Host.InTransaction(() =>
         {
-            Agent.Exit(2010, new SqlConnection("Server=tcp:sql1,1433;Database=shop;User Id=u;Password=p"));
-            Agent.Exit(2011, select);
-            Agent.Enter(2012, new MySqlConnection("Server=my1;Port=3306;Database=shop;User ID=u;Password=p"));
+            Host.Exit(2010, new SqlConnection("Server=tcp:sql1,1433;Database=shop;User Id=u;Password=p"));
+            Host.Exit(2011, select);
+            Host.Enter(2012, new MySqlConnection("Server=my1;Port=3306;Database=shop;User ID=u;Password=p"));
             names.Add(PH.ND_BE_NAME);
-            Agent.Enter(2014, new NpgsqlConnection("Host=pg1;Port=5432;Database=shop;Username=u;Password=p"));
+            Host.Enter(2014, new NpgsqlConnection("Host=pg1;Port=5432;Database=shop;Username=u;Password=p"));
             names.Add(PH.ND_BE_NAME);
-            Agent.Exit(2016, new OracleConnection("User Id=u;Password=p;Data Source=ora1:1521/FREEPDB1"));
-            Agent.Exit(2017, new OracleCommand("SELECT 1 FROM dual"));
-            Agent.Exit(2016, new OracleConnection("User Id=u;Password=p;Data Source=(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=ora2)(PORT=1522))(CONNECT_DATA=(SERVICE_NAME=sales)))"));
+            Host.Exit(2016, new OracleConnection("User Id=u;Password=p;Data Source=ora1:1521/FREEPDB1"));
+            Host.Exit(2017, new OracleCommand("SELECT 1 FROM dual"));
+            Host.Exit(2016, new OracleConnection("User Id=u;Password=p;Data Source=(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=ora2)(PORT=1522))(CONNECT_DATA=(SERVICE_NAME=sales)))"));
             names.Add(PH.ND_BE_NAME);
-            Agent.Enter(2012, new MySqlConnection());
+            Host.Enter(2012, new MySqlConnection());
             names.Add(PH.ND_BE_NAME);
         });
 
-        Assert.Equal(new[] { ("1", "NA|sql1|1433|NA|shop|NA|NA|NA|NA|NA") }, Agent.Sent(bridge, 2011));
+        Assert.Equal(new[] { ("1", "NA|sql1|1433|NA|shop|NA|NA|NA|NA|NA") }, Host.Sent(bridge, 2011));
         Assert.Equal(select.GetHashCode().ToString(), bridge.Records("SendToNDC_BridgeCore").Single(r => r["functionId"] == "2011")["handle"]);
-        Assert.Equal(new[] { ("1", "NA|ora1|1521|NA|FREEPDB1|NA|NA|NA|NA|NA") }, Agent.Sent(bridge, 2017));
+        Assert.Equal(new[] { ("1", "NA|ora1|1521|NA|FREEPDB1|NA|NA|NA|NA|NA") }, Host.Sent(bridge, 2017));
         Assert.Equal(new[]
         {
             "NA|my1|3306|NA|shop|NA|NA|NA|NA|NA",

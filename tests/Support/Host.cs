@@ -1,5 +1,6 @@
 using ILRewriteProfilerHelper;
 using Microsoft.AspNetCore.Http;
+using Xunit;
 using PH = ILRewriteProfilerHelper.ProfilerHelper;
 
 namespace Tests.Support;
@@ -9,11 +10,31 @@ public static class Host
 {
     public static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1000;
 
-    public static void Enter(long id, object a0 = null, object a1 = null) =>
-        PH.MgdEnteredFunction64(0, id, Now(), a0, a1, null, null, null);
+    public static void Enter(long id, object a0 = null, object a1 = null, object a2 = null, object a3 = null, object a4 = null) =>
+        PH.MgdEnteredFunction64(0, id, Now(), a0, a1, a2, a3, a4);
 
-    public static void Exit(int id, object a0 = null, object a1 = null) =>
-        PH.MgdExitedFunction32(0, id, Bridge.LowInt64(Environment.CurrentManagedThreadId), a0, a1, null, null, null);
+    public static void Exit(int id, object a0 = null, object a1 = null, object a2 = null) =>
+        PH.MgdExitedFunction32(0, id, Bridge.LowInt64(Environment.CurrentManagedThreadId), a0, a1, a2, null, null);
+
+    /// <summary>
+    /// Runs body in a transaction opened by an FPNAME entry and released by a STOP_FP exit (ids of
+    /// the data profile); returns the transaction id the records carry.
+    /// </summary>
+    public static string InTransaction(Action body)
+    {
+        Enter(2001);
+        IntPtr fp = PH.HelperThreadLocal.getTlsData();
+        Assert.NotEqual(IntPtr.Zero, fp);
+        try { body(); }
+        finally { Exit(2002); }
+        Assert.Equal(IntPtr.Zero, PH.HelperThreadLocal.getTlsData());
+        return ((long)fp).ToString();
+    }
+
+    /// <summary>SendToNDC records of one function id, as (eventType, text).</summary>
+    public static List<(string, string)> Sent(Bridge bridge, int id) =>
+        bridge.Records("SendToNDC_BridgeCore").Where(r => r["functionId"] == id.ToString())
+            .Select(r => (r["eventType"], r["text"])).ToList();
 
     public static IntPtr Open()
     {
