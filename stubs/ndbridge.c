@@ -518,24 +518,33 @@ static void error_record(const char *fn, uint64_t id, const char *reason)
 }
 
 /*
+ * Call with txn_mu held, for a non-zero handle. Returns the slot of the live
+ * transaction it names, or writes the error record for fn and returns NULL.
+ */
+static struct txn **find_txn(const char *fn, uint64_t id)
+{
+    struct txn **pp = txn_slot(id);
+
+    if (*pp != NULL)
+        return pp;
+    error_record(fn, id, bad_reason(id));
+    return NULL;
+}
+
+/*
  * Checks a handle. Returns 1 when it is zero or names a live transaction,
  * otherwise writes the error record for fn and returns 0.
  */
 static int check_handle(const char *fn, uint64_t id)
 {
-    const char *reason = NULL;
+    int live;
 
     if (id == 0)
         return 1;
     pthread_mutex_lock(&txn_mu);
-    if (*txn_slot(id) == NULL)
-        reason = bad_reason(id);
+    live = find_txn(fn, id) != NULL;
     pthread_mutex_unlock(&txn_mu);
-    if (reason != NULL) {
-        error_record(fn, id, reason);
-        return 0;
-    }
-    return 1;
+    return live;
 }
 
 EXPORT void startFP_BridgeCore(const char *fpInstance, const char *url, const char *btName,
@@ -589,44 +598,34 @@ EXPORT void setTlsData_Bridge(void *tlsData)
 EXPORT int32_t getEndfpFlag(void *tlsData)
 {
     uint64_t id = (uintptr_t)tlsData;
-    const char *reason = NULL;
-    struct txn *t;
+    struct txn **pp;
     int32_t ended = 0;
 
     if (id == 0)
         return 0;
     pthread_mutex_lock(&txn_mu);
-    t = *txn_slot(id);
-    if (t != NULL)
-        ended = t->ended ? 1 : 0;
-    else
-        reason = bad_reason(id);
+    pp = find_txn("getEndfpFlag", id);
+    if (pp != NULL)
+        ended = (*pp)->ended ? 1 : 0;
     pthread_mutex_unlock(&txn_mu);
-    if (reason != NULL)
-        error_record("getEndfpFlag", id, reason);
     return ended;
 }
 
 EXPORT void *endFP_Bridge(void *tlsData, uint64_t functionId, int32_t status, int64_t time)
 {
     uint64_t id = (uintptr_t)tlsData;
-    const char *reason = NULL;
     const char *span;
-    struct txn *t;
+    struct txn **pp;
     struct line l;
 
     if (id != 0) {
         pthread_mutex_lock(&txn_mu);
-        t = *txn_slot(id);
-        if (t != NULL)
-            t->ended = 1;
-        else
-            reason = bad_reason(id);
+        pp = find_txn("endFP_Bridge", id);
+        if (pp != NULL)
+            (*pp)->ended = 1;
         pthread_mutex_unlock(&txn_mu);
-        if (reason != NULL) {
-            error_record("endFP_Bridge", id, reason);
+        if (pp == NULL)
             return NULL;
-        }
     }
     span = make_span(id);
     begin(&l, "endFP_Bridge");
@@ -642,23 +641,19 @@ EXPORT void *endFP_Bridge(void *tlsData, uint64_t functionId, int32_t status, in
 EXPORT void freeTLSData(void *tlsData)
 {
     uint64_t id = (uintptr_t)tlsData;
-    const char *reason = NULL;
     struct txn **pp, *t = NULL;
     struct line l;
 
     if (id != 0) {
         pthread_mutex_lock(&txn_mu);
-        pp = txn_slot(id);
-        t = *pp;
-        if (t != NULL)
+        pp = find_txn("freeTLSData", id);
+        if (pp != NULL) {
+            t = *pp;
             *pp = t->next;
-        else
-            reason = bad_reason(id);
-        pthread_mutex_unlock(&txn_mu);
-        if (reason != NULL) {
-            error_record("freeTLSData", id, reason);
-            return;
         }
+        pthread_mutex_unlock(&txn_mu);
+        if (t == NULL)
+            return;
         free(t);
         if (tls_fp == id)
             tls_fp = 0;
@@ -706,25 +701,20 @@ EXPORT void *SendToNDC_BridgeCore(void *tlsData, uint64_t functionId, int32_t ev
 EXPORT void *getCallOutInfoHeader(void *tlsData, const char *backendName)
 {
     uint64_t id = (uintptr_t)tlsData;
-    const char *reason = NULL;
     const char *be = backendName ? backendName : "";
     char *result = NULL;
-    struct txn *t;
+    struct txn **pp;
     uint64_t seq = 0;
     struct line l;
 
     if (id != 0) {
         pthread_mutex_lock(&txn_mu);
-        t = *txn_slot(id);
-        if (t != NULL)
-            seq = ++t->seq;
-        else
-            reason = bad_reason(id);
+        pp = find_txn("getCallOutInfoHeader", id);
+        if (pp != NULL)
+            seq = ++(*pp)->seq;
         pthread_mutex_unlock(&txn_mu);
-        if (reason != NULL) {
-            error_record("getCallOutInfoHeader", id, reason);
+        if (pp == NULL)
             return NULL;
-        }
     }
     if (id != 0) {
         size_t need = strlen(be) + 64;
