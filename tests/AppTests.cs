@@ -7,7 +7,8 @@ namespace Tests;
 
 /// <summary>
 /// The sample app as it is started, against the real PostgreSQL, MariaDB and Redis servers that
-/// .ci/run starts and 001_dotnetCoreAppControllers/db/setup.sh fills with the app's tables.
+/// .ci/run starts and 001_dotnetCoreAppControllers/db/setup.sh fills with the app's tables, and
+/// the MongoDB and SQL Server stand-ins of stubs/ that it starts beside them.
 /// </summary>
 public class AppTests : IClassFixture<WebApplicationFactory<Program>>
 {
@@ -51,6 +52,8 @@ public class AppTests : IClassFixture<WebApplicationFactory<Program>>
     [InlineData("/Home/connectToPgsql")]
     [InlineData("/Home/connectToMysql")]
     [InlineData("/Home/connectToRedis")]
+    [InlineData("/Home/connectToMssql")]
+    [InlineData("/Home/connectToMongo")]
     public async Task PageAnswers(string url)
     {
         await Page(url);
@@ -82,20 +85,25 @@ public class AppTests : IClassFixture<WebApplicationFactory<Program>>
         Assert.Contains("Initech", page);
     }
 
-    [Fact]
-    public async Task ProductIsAddedUpdatedAndDeletedOnMySql()
+    /// <summary>The product forms of one back end: their actions end in suffix; list and details name its list page and JSON.</summary>
+    [Theory]
+    [InlineData("", "products", "getProductDetails")]
+    [InlineData("SQL", "mssql", "getProductDetailsMSSQL")]
+    [InlineData("Mongo", "products_mongo", "getProductDetailsMongo")]
+    public async Task ProductIsAddedUpdatedAndDeleted(string suffix, string list, string details)
     {
+        string page = "/Home/" + list;
         string name = "Mug " + Guid.NewGuid().ToString("N");
-        await Redirects(await Post("/Home/AddProduct", ("title", "Cups"), ("name", name), ("description", "blue"), ("price", "9.5"), ("imgpath", "/img/mug.png")), "/Home/products");
-        Assert.Contains($"<td>Cups</td><td>{name}</td><td>blue</td><td>9.5</td><td>/img/mug.png</td>", await Page("/Home/products"));
-        string id = JsonDocument.Parse(await Page("/Home/getProductDetails")).RootElement.EnumerateArray()
+        await Redirects(await Post("/Home/AddProduct" + suffix, ("title", "Cups"), ("name", name), ("description", "blue"), ("price", "9.5"), ("imgpath", "/img/mug.png")), page);
+        Assert.Contains($"<td>Cups</td><td>{name}</td><td>blue</td><td>9.5</td><td>/img/mug.png</td>", await Page(page));
+        string id = JsonDocument.Parse(await Page("/Home/" + details)).RootElement.EnumerateArray()
             .Single(p => p.GetProperty("name").GetString() == name).GetProperty("id").GetString();
-        Assert.Contains($"value=\"{name}\"", await Page("/Home/UpdateProductDetails/" + id));
+        Assert.Contains($"value=\"{name}\"", await Page("/Home/UpdateProductDetails" + suffix + "/" + id));
 
-        await Redirects(await Post("/Home/UpdateProduct", ("id", id), ("title", "Cups"), ("name", name + " B"), ("description", "red"), ("price", "12.25"), ("imgpath", "/img/red.png")), "/Home/products");
-        Assert.Contains($"<td>{id}</td><td>Cups</td><td>{name} B</td><td>red</td><td>12.25</td><td>/img/red.png</td>", await Page("/Home/products"));
+        await Redirects(await Post("/Home/UpdateProduct" + suffix, ("id", id), ("title", "Cups"), ("name", name + " B"), ("description", "red"), ("price", "12.25"), ("imgpath", "/img/red.png")), page);
+        Assert.Contains($"<td>{id}</td><td>Cups</td><td>{name} B</td><td>red</td><td>12.25</td><td>/img/red.png</td>", await Page(page));
 
-        await Redirects(await client.GetAsync("/Home/DeleteProduct/" + id), "/Home/products");
-        Assert.DoesNotContain(name, await Page("/Home/products"));
+        await Redirects(await client.GetAsync("/Home/DeleteProduct" + suffix + "/" + id), page);
+        Assert.DoesNotContain(name, await Page(page));
     }
 }
