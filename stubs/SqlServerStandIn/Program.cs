@@ -50,7 +50,7 @@ void serve(TcpClient client)
                 {
                     0x12 => preloginReply(),
                     0x10 => loginReply(message),
-                    0x01 => execute(Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)), [], false),
+                    0x01 => execute(Encoding.Unicode.GetString(message.AsSpan(BitConverter.ToInt32(message))), [], false),
                     0x03 => rpc(message),
                     _ => throw new NotSupportedException($"TDS message type 0x{type:X2} is not served"),
                 };
