@@ -20,8 +20,11 @@ public sealed class ChannelDouble
 /// <summary>A MongoDB wire operation: the one public Execute the wrapper invokes.</summary>
 public sealed class OperationDouble
 {
-    public string Execute(object connection, CancellationToken cancellationToken) =>
-        "ran on " + connection + (cancellationToken.CanBeCanceled ? ", cancellable" : "");
+    public string Execute(object connection, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return "ran on " + connection + (cancellationToken.CanBeCanceled ? ", cancellable" : "");
+    }
 }
 
 public class CacheMongoMqLogTests
@@ -42,12 +45,16 @@ public class CacheMongoMqLogTests
             foreach (int id in new[] { 2044, 2045, 2046 })
                 Host.Enter(id, cache, "user:7");
             Host.Exit(2044, cache, "user:7");
+            cache.SetString("user:7", "Ann");
+            Host.Enter(2048, cache, "user:7");
+            Host.Exit(2048, cache, "user:7");
         });
 
         Assert.Equal("cache1", backend);
         string[] labels = new[] { 2040, 2041, 2042, 2043, 2044, 2045, 2046 }.Select(id => Assert.Single(Host.Sent(bridge, id), s => s.Item1 == "0").Item2).ToArray();
         Assert.Equal(new[] { "GET", "SET", "SET_ASYNC", "GET_ASYNC", "GET", "SET", "GET_ASYNC" }, labels);
         Assert.Contains(("1", "cache1"), Host.Sent(bridge, 2044));
+        Assert.Equal(new[] { ("1", "cache1"), ("1", "cache1") }, Host.Sent(bridge, 2048));
     }
 
     [Fact]
@@ -78,10 +85,13 @@ public class CacheMongoMqLogTests
         PH.ND_BE_NAME = "NA|mongo1|27017|NA|shop|NA|NA|NA|NA|NA";
         object result = null;
         Host.InTransaction(() =>
-            result = MongoDBCallout.Execute(new OperationDouble(), "conn-1", new CancellationTokenSource().Token, 0, 0, 2055));
+        {
+            result = MongoDBCallout.Execute(new OperationDouble(), "conn-1", new CancellationTokenSource().Token, 0, 0, 2055);
+            Assert.Throws<OperationCanceledException>(() => MongoDBCallout.Execute(new OperationDouble(), "conn-1", new CancellationToken(true), 0, 0, 2055));
+        });
 
         Assert.Equal("ran on conn-1, cancellable", result);
-        Assert.Equal(new[] { ("0", ""), ("1", PH.ND_BE_NAME) }, Host.Sent(bridge, 2055));
+        Assert.Equal(new[] { ("0", ""), ("1", PH.ND_BE_NAME), ("0", ""), ("1", PH.ND_BE_NAME) }, Host.Sent(bridge, 2055));
     }
 
     [Fact]
@@ -114,6 +124,7 @@ public class CacheMongoMqLogTests
 
         Assert.Equal(new[] { (fp, "order 7 shipped"), (fp, "audit: ok") },
             bridge.Records("dumpLogMessage_Bridge").Select(r => (r["fp"], r["message"])));
+        Assert.Equal(new[] { ("0", "") }, Host.Sent(bridge, 2070));
     }
 
     [Fact]

@@ -54,6 +54,18 @@ public class HelperTests
     }
 
     [Fact]
+    public void CoreCalloutMethod2_TargetThrows_RethrowsItsError_AfterEndingItsTransaction()
+    {
+        Bridge bridge = Bridge.Capture("web");
+        Assert.Throws<DivideByZeroException>(() => CoreCallout.method2(new Target(), 3, 0, 0, 0, 1040));
+
+        Record start = Assert.Single(bridge.Records("startFP_BridgeCore"));
+        Host.Release((IntPtr)long.Parse(start["fp"]));
+        Assert.Equal(new[] { "0", "1" }, bridge.Records("SendToNDC_BridgeCore").Select(r => r["eventType"]));
+        Assert.Equal(start["fp"], Assert.Single(bridge.Records("endFP_Bridge"))["fp"]);
+    }
+
+    [Fact]
     public async Task CoreCalloutProcessRequestAsync_RunsWrappedRequestAndReturnsItsResult()
     {
         object result = CoreCallout.ProcessRequestAsync(new Target(), "ctx-1", 0, 0, 0);
@@ -82,7 +94,11 @@ public class HelperTests
     public sealed class Target
     {
         public (int, int) Got;
-        public void method2(int a, int b) => Got = (a, b);
+        public void method2(int a, int b)
+        {
+            Got = (a, b);
+            _ = a / b;
+        }
         public Task<string> ProcessRequestAsync(object context) => Task.FromResult("done " + context);
     }
 }

@@ -22,11 +22,14 @@ public class HttpCalloutTests
         HttpClient client = new HttpClient();
         HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:5055/api/items");
         HttpWebRequest web = WebRequest.CreateHttp("http://127.0.0.1:5056/legacy");
+        HttpClient based = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:5057/api/") };
         string span;
         try
         {
             Host.Enter(1010, client, message);
             Host.Exit(1010, client, message);
+            Host.Enter(1020, based, "orders");
+            Host.Exit(1020, based, "orders");
             Host.Enter(1011, web);
             span = bridge.Records("SendToNDC_BridgeCore").Last()["span"];
             Host.Exit(1011, web);
@@ -37,9 +40,9 @@ public class HttpCalloutTests
         }
 
         List<Record> headers = bridge.Records("getCallOutInfoHeader");
-        Assert.Equal(new[] { "127.0.0.1:5055", "127.0.0.1:5056" }, headers.Select(h => h["backendName"]));
+        Assert.Equal(new[] { "127.0.0.1:5055", "127.0.0.1:5057", "127.0.0.1:5056" }, headers.Select(h => h["backendName"]));
         Assert.Equal(headers[0]["header"], message.Headers.GetValues("CavNDFPInstance").Single());
-        Assert.Equal(headers[1]["header"], web.Headers["CavNDFPInstance"]);
+        Assert.Equal(headers[2]["header"], web.Headers["CavNDFPInstance"]);
         Assert.Equal(("1", "1"), (message.Headers.GetValues("CallOutDone").Single(), web.Headers["CallOutDone"]));
         Assert.Equal(span, web.Headers["traceparent"]);
         IEnumerable<(string, string, string, string)> exits = bridge.Records("SendToNDC_BridgeCore")
@@ -47,6 +50,7 @@ public class HttpCalloutTests
         Assert.Equal(new[]
         {
             (Host.Fp(fp), "127.0.0.1:5055", "http://127.0.0.1:5055/api/items", "1"),
+            (Host.Fp(fp), "127.0.0.1:5057", "http://127.0.0.1:5057/api/orders", "1"),
             (Host.Fp(fp), "127.0.0.1:5056", "http://127.0.0.1:5056/legacy", "1"),
         }, exits);
     }
@@ -106,6 +110,39 @@ public class HttpCalloutTests
         Assert.Equal(new[] { "GET /resp ", "POST /upload data" }, bodies);
         Assert.Equal(server.Url.Substring(7), Assert.Single(bridge.Records("getCallOutInfoHeader"))["backendName"]);
         AssertStartAndEnd(bridge, fp, 1023, server.Url.Substring(7));
+        AssertStartAndEnd(bridge, fp, 1024, "");
+    }
+
+    [Fact]
+    public void HttpCallouts_FailedRequests_ThrowTheRealError_AfterReportingStartAndEnd()
+    {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        string closed = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Bridge bridge = Bridge.Capture("web");
+        IntPtr fp = Host.Open();
+        HttpClient client = new HttpClient();
+        try
+        {
+            Task get = (Task)HttpClientCallout.GetAsync(client, closed + "/get", 0, 0, 1020);
+            Assert.Throws<HttpRequestException>(() => get.GetAwaiter().GetResult());
+            Task send = (Task)HttpClientCallout.SendAsync(client, new HttpRequestMessage(HttpMethod.Get, closed + "/send"), 0, 0, 1021);
+            Assert.Throws<HttpRequestException>(() => send.GetAwaiter().GetResult());
+            Task cancelled = (Task)HttpClientCallout.SendAsync(client, new HttpRequestMessage(HttpMethod.Get, closed + "/opt"),
+                (int)HttpCompletionOption.ResponseContentRead, new CancellationToken(true), 0, 0, 1022);
+            Assert.ThrowsAny<OperationCanceledException>(() => cancelled.GetAwaiter().GetResult());
+            Assert.Throws<WebException>(() => HttpWebRequestCallout.GetResponse(WebRequest.CreateHttp(closed + "/resp"), 0, 0, 1023));
+            Assert.Throws<ProtocolViolationException>(() => HttpWebRequestCallout.GetRequestStream(WebRequest.CreateHttp(closed + "/upload"), 0, 0, 1024));
+        }
+        finally
+        {
+            Host.Release(fp);
+        }
+
+        foreach (int id in new[] { 1020, 1021, 1022 })
+            AssertStartAndEnd(bridge, fp, id, "httpClient");
+        AssertStartAndEnd(bridge, fp, 1023, closed.Substring(7));
         AssertStartAndEnd(bridge, fp, 1024, "");
     }
 

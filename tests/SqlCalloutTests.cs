@@ -155,4 +155,58 @@ public sealed class SqlCalloutTests : IDisposable
         Assert.Equal((both, both), (npgsql, oracle));
         AssertStartAndEnd((2030, ""), (2031, names));
     }
+
+    [Fact]
+    public void SqlCallouts_FailingCommand_ThrowTheDriversOwnError_AfterReportingStartAndEnd()
+    {
+        const string bad = "SELECT name FROM missing";
+        var calls = new (int id, Func<object> run)[]
+        {
+            (2020, () => DbCommandCallout.ExecuteDbDataReader(Command(bad), (int)CommandBehavior.Default, 0, 0, 2020)),
+            (2021, () => DbCommandCallout.ExecuteNonQuery(Command(bad), 0, 0, 2021)),
+            (2022, () => DbCommandCallout.ExecuteScalar(Command(bad), 0, 0, 2022)),
+            (2023, () => IDbCommandCallout.ExecuteReader(Command(bad), 0, 0, 2023)),
+            (2024, () => IDbCommandCallout.ExecuteNonQuery(Command(bad), 0, 0, 2024)),
+            (2025, () => SqlCommandCallout.RunExecuteReader(new SqlCommandDouble(Command(bad)), 0, 1, false, "ExecuteReader", 0, 0, 2025)),
+            (2026, () => SqlCommandCallout.ExecuteScalar(new SqlCommandDouble(Command(bad)), 0, 0, 2026)),
+            (2027, () => SqlCommandCallout.ExecuteReader(new SqlCommandDouble(Command(bad)), 0, 0, 2027)),
+            (2028, () => SqlCommandCallout.ExecuteReaderWithBehavior(new SqlBehaviorCommandDouble(Command(bad)), 0, 0, 0, 2028)),
+            (2029, () => SqlCommandCallout.ExecuteNonQuery(new SqlCommandDouble(Command(bad)), 0, 0, 2029)),
+            (2030, () => NpgsqlCallout.ExecuteReader(new NpgsqlCommandDouble(Command(bad)), 0, 0, 2030)),
+            (2031, () => OracleCommandCallout.ExecuteReader(new OracleCommandDouble(Command(bad)), 0, 0, 2031)),
+        };
+        Host.InTransaction(() =>
+        {
+            foreach (var c in calls)
+                Assert.Throws<SqliteException>(c.run);
+        });
+
+        foreach (var c in calls)
+            Assert.Equal(new[] { "0", "1" }, Host.Sent(bridge, c.id).Select(s => s.Item1));
+    }
+
+    [Fact]
+    public void SqlCallouts_FunctionNotInProfile_RunTheCommand_ReportNothing()
+    {
+        const int unlisted = 2990;
+        const string count = "SELECT count(*) FROM t", names = "SELECT name FROM t ORDER BY id";
+        List<object> results = new List<object>();
+        Host.InTransaction(() =>
+        {
+            results.Add(DbCommandCallout.ExecuteNonQuery(Command("UPDATE t SET id = id"), 0, 0, unlisted));
+            results.Add(DbCommandCallout.ExecuteScalar(Command(count), 0, 0, unlisted));
+            results.Add(Names(IDbCommandCallout.ExecuteReader(Command(names), 0, 0, unlisted)));
+            results.Add(IDbCommandCallout.ExecuteNonQuery(Command("UPDATE t SET id = id"), 0, 0, unlisted));
+            results.Add(Names(SqlCommandCallout.RunExecuteReader(new SqlCommandDouble(Command(names)), 0, 1, false, "ExecuteReader", 0, 0, unlisted)));
+            results.Add(SqlCommandCallout.ExecuteScalar(new SqlCommandDouble(Command(count)), 0, 0, unlisted));
+            results.Add(Names(SqlCommandCallout.ExecuteReader(new SqlCommandDouble(Command(names)), 0, 0, unlisted)));
+            results.Add(Names(SqlCommandCallout.ExecuteReaderWithBehavior(new SqlBehaviorCommandDouble(Command(names)), 0, 0, 0, unlisted)));
+            results.Add(SqlCommandCallout.ExecuteNonQuery(new SqlCommandDouble(Command("UPDATE t SET id = id")), 0, 0, unlisted));
+            results.Add(Names(OracleCommandCallout.ExecuteReader(new OracleCommandDouble(Command(names)), 0, 0, unlisted)));
+        });
+
+        const string both = "Ann,Bob";
+        Assert.Equal(new object[] { 2, 2L, both, 2, both, 2L, both, both, 2, both }, results);
+        Assert.Empty(Host.Sent(bridge, unlisted));
+    }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using ILRewriteProfilerHelper;
 using System.Net.Sockets;
 
@@ -36,15 +37,27 @@ namespace Callouts
             // whether events are sent.
             tlsData = NativeMethods.getTlsData_Bridge();
              ProfilerHelper.Log(ProfilerHelper.LogLevel.Error, "Inside the wrapper of method2", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/CoreCallout.cs", 30, "method2");
-            // Without thread data, no events are sent and the wrapped method2 is not called.
+            // Without thread data, no events are sent, but the wrapped method2 still runs.
             if (tlsData == IntPtr.Zero)
+            {
+                sample.GetType().GetMethod("method2", BindingFlags.Instance | BindingFlags.Public).Invoke(sample, BindingFlags.DoNotWrapExceptions, null, new object[] { a, b }, null);
                 return;
+            }
             ProfilerHelper.Log(ProfilerHelper.LogLevel.Error, "Inside the wrapper of method2", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/CoreCallout.cs",35,"method2");
             NativeMethods.SendToNDC_BridgeCore(tlsData, functionId,0/*EventNotification.SEND_START*/, "method2",-1, s_time, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0L, 0);
 
             // Only a public instance method2 is found; a private or static one gives null here.
             MethodInfo methodInfo = sample.GetType().GetMethod("method2", BindingFlags.Instance | BindingFlags.Public);
-            methodInfo.Invoke(sample, new object[] { a, b });
+            // Its own exception is rethrown once the end event is sent and the flow path ended.
+            ExceptionDispatchInfo failure = null;
+            try
+            {
+                methodInfo.Invoke(sample, BindingFlags.DoNotWrapExceptions, null, new object[] { a, b }, null);
+            }
+            catch (Exception e)
+            {
+                failure = ExceptionDispatchInfo.Capture(e);
+            }
                 
             endTime = DateTime.UtcNow;
             e_time = (endTime - baseTime).Ticks / 10000;
@@ -61,6 +74,7 @@ namespace Callouts
             long timeStamp = (endTime1 - baseTime1).Ticks / 10000 /*convert to millisec*/;
 
             NativeMethods.endFP_Bridge(tlsData, functionId, 0, timeStamp);
+            failure?.Throw();
            
         }
 
@@ -73,7 +87,7 @@ namespace Callouts
         {
             ProfilerHelper.Log(ProfilerHelper.LogLevel.Error, "Inside the wrapper of processRequestAsync", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/CoreCallout.cs", 53,  "ProcessRequestAsync");
             MethodInfo methodInfo = a1.GetType().GetMethod("ProcessRequestAsync", BindingFlags.Instance | BindingFlags.Public);
-           return methodInfo.Invoke(a1, new object[] { a2 });
+           return methodInfo.Invoke(a1, BindingFlags.DoNotWrapExceptions, null, new object[] { a2 }, null);
         }
     }
 }

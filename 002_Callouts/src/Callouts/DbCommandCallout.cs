@@ -3,6 +3,7 @@ using System.Threading;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using ILRewriteProfilerHelper;
 using System.Data;
 using System.Data.Common;
@@ -70,7 +71,17 @@ namespace Callouts
               }
             }
 
-            DbDataReader reader = command.ExecuteReader(enumBehavior);
+            // A failure of the reader is rethrown to the caller once the end event is sent.
+            DbDataReader reader = null;
+            ExceptionDispatchInfo failure = null;
+            try
+            {
+                reader = command.ExecuteReader(enumBehavior);
+            }
+            catch (Exception ee)
+            {
+                failure = ExceptionDispatchInfo.Capture(ee);
+            }
 
             try{
                   endTime = DateTime.UtcNow;
@@ -81,15 +92,12 @@ namespace Callouts
                   tlsData = ProfilerHelper.HelperThreadLocal.getTlsData();
 
                  // With no thread data, no end event is sent.
-                 if(tlsData == IntPtr.Zero)
+                 if(tlsData != IntPtr.Zero)
                   {
-                    return reader;
-                  }
-
                         int cbTableSizeValue = 0;
                          NativeMethods.SendToNDC_BridgeCore(tlsData, functionId, 1/*EventNotification.SEND_END*/,
                          "",-1, diff, (ulong) Thread.CurrentThread.ManagedThreadId, cbTableSizeValue, null, null, 0L, 0);
-                  
+                  }
                 }
                    catch (Exception ee)
                     {
@@ -99,6 +107,7 @@ namespace Callouts
                           ProfilerHelper.Log(ProfilerHelper.LogLevel.Error, "Exception in : " + ee.Message + "------line no=" + lNumber, "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/DbCommandCallout.cs",154, "ExecuteDbDataReader");
                     
                     }
+              failure?.Throw();
               return reader;
         }
 
@@ -159,19 +168,27 @@ namespace Callouts
 
          	int result = 0;
          	DbCommand command = (DbCommand) @this;
-         	// The query runs outside any try, so its exceptions reach the caller unchanged and no
-         	// end event is sent.
-         	result = command.ExecuteNonQuery();
+         	// An exception from the query reaches the caller unchanged, after the end event.
+         	ExceptionDispatchInfo failure = null;
+         	try
+         	{
+         	    result = command.ExecuteNonQuery();
+         	}
+         	catch (Exception ee)
+         	{
+         	    failure = ExceptionDispatchInfo.Capture(ee);
+         	}
 
             try{
                   endTime = DateTime.UtcNow;
                   e_time = ( endTime - baseTime).Ticks / 10000;
-                  // If the start block threw before setting s_time, s_time is still 0 here.
                   long diff = e_time - s_time;
                   tlsData = ProfilerHelper.HelperThreadLocal.getTlsData();
 
-                  // The end event carries the backend name rather than the SQL text sent at start.
-                  NativeMethods.SendToNDC_BridgeCore(tlsData, functionId, 1/*EventNotification.SEND_END*/,
+                  // The end event carries the backend name rather than the SQL text sent at start,
+                  // and is sent only when the start event set s_time.
+                  if(s_time != 0)
+                    NativeMethods.SendToNDC_BridgeCore(tlsData, functionId, 1/*EventNotification.SEND_END*/,
                                                ProfilerHelper.ND_BE_NAME,-1, diff, (ulong) Thread.CurrentThread.ManagedThreadId, 0, null, null, 0L, 0);
                 }
                    catch (Exception ee)
@@ -182,6 +199,7 @@ namespace Callouts
                           ProfilerHelper.Log(ProfilerHelper.LogLevel.Error, "Exception in : " + ee.Message + "------line no=" + lNumber, "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/DbCommandCallout.cs",289, "ExecuteNonQuery");
                      
                     }
+            failure?.Throw();
             return result;
        
         }
@@ -235,8 +253,16 @@ namespace Callouts
          	object result = null;
          	DbCommand command = (DbCommand) @this;
          	// The scalar result passes back to the caller as is. Exceptions from the query
-         	// propagate without an end event.
-         	result = command.ExecuteScalar();
+         	// propagate after the end event.
+         	ExceptionDispatchInfo failure = null;
+         	try
+         	{
+         	    result = command.ExecuteScalar();
+         	}
+         	catch (Exception ee)
+         	{
+         	    failure = ExceptionDispatchInfo.Capture(ee);
+         	}
 
             try{
                   endTime = DateTime.UtcNow;
@@ -244,8 +270,10 @@ namespace Callouts
                   long diff = e_time - s_time;
                   tlsData = ProfilerHelper.HelperThreadLocal.getTlsData();
 
-                  // The end event carries the backend name and the elapsed time in milliseconds.
-                  NativeMethods.SendToNDC_BridgeCore(tlsData, functionId, 1/*EventNotification.SEND_END*/,
+                  // The end event carries the backend name and the elapsed time in milliseconds,
+                  // and is sent only when the start event set s_time.
+                  if(s_time != 0)
+                    NativeMethods.SendToNDC_BridgeCore(tlsData, functionId, 1/*EventNotification.SEND_END*/,
                                                ProfilerHelper.ND_BE_NAME,-1, diff, (ulong) Thread.CurrentThread.ManagedThreadId, 0, null, null, 0L, 0);
                 }
                    catch (Exception ee)
@@ -256,6 +284,7 @@ namespace Callouts
                           ProfilerHelper.Log(ProfilerHelper.LogLevel.Error, "Exception in : " + ee.Message + "------line no=" + lNumber, "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/DbCommandCallout.cs",423, "ExecuteScalar");
                      
                     }
+            failure?.Throw();
             return result;
 
         }   

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Net.Http;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -76,6 +77,7 @@ namespace Callouts
 
             ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "Before target method call of GetAsync");
             HttpResponseMessage response = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
                 // ConfigureAwait(false) means the rest of this method may run on a different
@@ -91,6 +93,7 @@ namespace Callouts
                 {
                     ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "InnerException in target method for GetAsync: " + e.InnerException.Message);
                 }
+                failure = ExceptionDispatchInfo.Capture(e);
             }
             ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "After target method call of GetAsync");
             // Timing and reporting are kept in their own try block, so a failure here still lets
@@ -122,6 +125,7 @@ namespace Callouts
                 ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "Exception in : " + e.Message + "------line no=" + LineNumber);
             }
 
+            failure?.Throw();
             return response;
         }
         /// <summary>
@@ -178,17 +182,19 @@ namespace Callouts
 
             ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "Before target method call of SendAsync");
             HttpResponseMessage response = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
                 // completionOption is cast straight to HttpCompletionOption. cancellationToken
                 // must be a boxed CancellationToken; a null value throws when it is unboxed, and
-                // that exception is caught and logged below like any request failure.
+                // that exception is logged below and rethrown like any request failure.
                 response = await client.SendAsync(req, ((HttpCompletionOption)completionOption), ((CancellationToken)cancellationToken)).ConfigureAwait(false);
             }
             catch (Exception e)
             {
                 int LineNumber = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
                 ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "Exception in target method for SendAsync: " + e.Message + "------line no=" + LineNumber);
+                failure = ExceptionDispatchInfo.Capture(e);
             }
             ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "After target method call of SendAsync");
             try
@@ -213,6 +219,7 @@ namespace Callouts
                 ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "Exception in : " + e.Message + "------line no=" + LineNumber);
             }
 
+            failure?.Throw();
             return response;
         }
 
@@ -268,6 +275,7 @@ namespace Callouts
 
             ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "Before target method call of SendAsync");
             HttpResponseMessage response = null;
+            ExceptionDispatchInfo failure = null;
             try
             {
                 response = await client.SendAsync(req).ConfigureAwait(false);
@@ -276,6 +284,7 @@ namespace Callouts
             {
                 int LineNumber = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
                 ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "Exception in target method for SendAsync: " + e.Message + "------line no=" + LineNumber);
+                failure = ExceptionDispatchInfo.Capture(e);
             }
             ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "After target method call of SendAsync");
             try
@@ -300,6 +309,7 @@ namespace Callouts
                 ProfilerHelper.Log(ProfilerHelper.LogLevel.DEBUG, "Exception in : " + e.Message + "------line no=" + LineNumber);
             }
 
+            failure?.Throw();
             return response;
         }
     }

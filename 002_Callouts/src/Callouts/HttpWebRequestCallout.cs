@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Runtime.InteropServices;
+using System.Runtime.ExceptionServices;
 using ILRewriteProfilerHelper;
 namespace Callouts
 {
@@ -63,8 +64,9 @@ namespace Callouts
       }
       // Calling of Callee and storing its value in a variable.
       object returnValue1 = null;
-      // Any exception from the real GetResponse is logged and swallowed here. The caller then gets
-      // null instead of the exception, and the exit event is still sent.
+      ExceptionDispatchInfo failure = null;
+      // Any exception from the real GetResponse is logged here, and rethrown to the caller after
+      // the exit event is sent.
       try
       {
         returnValue1 = currMethodObj.GetResponse();
@@ -73,6 +75,7 @@ namespace Callouts
       {
         int line1 = new System.Diagnostics.StackTrace(e1, true).GetFrame(0).GetFileLineNumber();
         ProfilerHelper.Log(0, "Exception in target method for getResponse: " + e1.Message + "------line no=" + line1.ToString(), "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/HttpWebRequestCallout.cs", 128, "GetResponse");
+        failure = ExceptionDispatchInfo.Capture(e1);
       }
 
       //Method exit for callee.
@@ -87,12 +90,7 @@ namespace Callouts
         IntPtr tlsThrd1 = ProfilerHelper.HelperThreadLocal.getTlsData();
         // Without thread-local agent data there is nowhere to report the exit, so the response is
         // returned unreported.
-        if (tlsThrd1 == IntPtr.Zero)
-        {
-          return returnValue1;
-        }
-
-        if (ISOutCall != 0)
+        if (tlsThrd1 != IntPtr.Zero && ISOutCall != 0)
         {
           int config_backendName = ProfilerHelper.get_configBackendName();
           string backendName = ProfilerHelper.getBackendName(currMethodObj, config_backendName);
@@ -114,6 +112,7 @@ namespace Callouts
         int line1 = new System.Diagnostics.StackTrace(e, true).GetFrame(0).GetFileLineNumber();
         ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line1.ToString(), "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/HttpWebRequestCallout.cs", 183, "GetResponse");
       }
+      failure?.Throw();
       return returnValue1;
     }
 
@@ -179,6 +178,7 @@ namespace Callouts
       }
       // Calling of Callee and storing its value in a variable.
       object returnValue1 = null;
+      ExceptionDispatchInfo failure = null;
       try
       {
         returnValue1 = currMethodObj.GetRequestStream();
@@ -187,6 +187,7 @@ namespace Callouts
       {
         int line1 = new System.Diagnostics.StackTrace(e1, true).GetFrame(0).GetFileLineNumber();
         ProfilerHelper.Log(0, "Exception in target method for GetRequestStream: " + e1.Message + "------line no=" + line1.ToString(), "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/HttpWebRequestCallout.cs", 303, "GetRequestStream");
+        failure = ExceptionDispatchInfo.Capture(e1);
       }
 
       //Method exit for callee.
@@ -216,6 +217,7 @@ namespace Callouts
         int line1 = new System.Diagnostics.StackTrace(e, true).GetFrame(0).GetFileLineNumber();
         ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line1.ToString(), "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/HttpWebRequestCallout.cs", 345, "GetRequestStream");
       }
+      failure?.Throw();
       return returnValue1;
     }
   }

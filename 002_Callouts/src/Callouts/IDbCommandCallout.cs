@@ -3,6 +3,7 @@ using System.Data;
 using System.Reflection;
 using System.Threading;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using ILRewriteProfilerHelper;
 namespace Callouts
 {
@@ -73,12 +74,19 @@ namespace Callouts
 
       // Calling of Callee and storing its value in a variable.
       ProfilerHelper.Log(0, "Before target method call of ExecuteReader", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/IDbCommandCallout.cs", 101, "ExecuteReader");
-      // Unlike the HTTP wrappers, the real call is not wrapped in a try. A database exception
-      // propagates to the caller, and no exit event is sent.
+      // A database exception is kept until the exit event is sent, then rethrown to the caller.
       object returnValue1 = 0;
+      ExceptionDispatchInfo failure = null;
 
       System.Data.IDbCommand currMeth = (System.Data.IDbCommand)_this;
-      returnValue1 = currMeth.ExecuteReader();
+      try
+      {
+        returnValue1 = currMeth.ExecuteReader();
+      }
+      catch (Exception e1)
+      {
+        failure = ExceptionDispatchInfo.Capture(e1);
+      }
       ProfilerHelper.Log(0, "After target method call of ExecuteReader", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/IDbCommandCallout.cs", 109, "ExecuteReader");
       //Method exit for callee.
       try
@@ -86,20 +94,20 @@ namespace Callouts
         localTimeFrThrdSwth = DateTime.UtcNow;
         amsStartTime = (long)((localTimeFrThrdSwth - originTime).Ticks / 10000);
 
-        // If isCallOut returned 0, the start time is still 0, so this duration is the full epoch
-        // time in milliseconds.
         long msClogTime = amsStartTime - getRequestStreamStartTime;
         IntPtr tlsThrd1 = ProfilerHelper.HelperThreadLocal.getTlsData();
         ProfilerHelper.Log(0, "After getting tlsdata in Wrapper of ExecuteReader.", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/IDbCommandCallout.cs", 119, "ExecuteReader");
-        // The exit event is sent regardless of ISOutCall, and the backend name comes from
-        // ProfilerHelper.ND_BE_NAME rather than from the command.
-        NativeMethods.SendToNDC_BridgeCore(tlsThrd1, opCodeInt64, 1, ProfilerHelper.ND_BE_NAME, -1, msClogTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
+        // The exit event is sent only when the entry event set the start time, and the backend
+        // name comes from ProfilerHelper.ND_BE_NAME rather than from the command.
+        if (getRequestStreamStartTime != 0)
+          NativeMethods.SendToNDC_BridgeCore(tlsThrd1, opCodeInt64, 1, ProfilerHelper.ND_BE_NAME, -1, msClogTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
       }
       catch (Exception e)
       {
         int line1 = new System.Diagnostics.StackTrace(e, true).GetFrame(0).GetFileLineNumber();
         ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line1.ToString(), "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/IDbCommandCallout.cs", 126, "ExecuteReader");
       }
+      failure?.Throw();
       return returnValue1;
     }
 
@@ -157,10 +165,18 @@ namespace Callouts
       // Calling of Callee and storing its value in a variable.
       ProfilerHelper.Log(0, "Before target method call of ExecuteNonQuery", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/IDbCommandCallout.cs", 206, "ExecuteNonQuery");
       int returnValue1 = 0;
+      ExceptionDispatchInfo failure = null;
 
       System.Data.IDbCommand currMeth = (System.Data.IDbCommand)_this;
-      // Exceptions from the real call propagate and skip the exit event.
-      returnValue1 = currMeth.ExecuteNonQuery();
+      // As in ExecuteReader, an exception from the real call is rethrown after the exit event.
+      try
+      {
+        returnValue1 = currMeth.ExecuteNonQuery();
+      }
+      catch (Exception e1)
+      {
+        failure = ExceptionDispatchInfo.Capture(e1);
+      }
       //Method exit for callee.
       try
       {
@@ -170,14 +186,16 @@ namespace Callouts
         long msClogTime = amsStartTime - getRequestStreamStartTime;
         IntPtr tlsThrd1 = ProfilerHelper.HelperThreadLocal.getTlsData();
         ProfilerHelper.Log(0, "After getting tlsdata in Wrapper of ExecuteNonQuery.", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/IDbCommandCallout.cs", 232, "ExecuteNonQuery");
-        // As in ExecuteReader, exit is reported even when entry was not.
-        NativeMethods.SendToNDC_BridgeCore(tlsThrd1, opCodeInt64, 1, ProfilerHelper.ND_BE_NAME, -1, msClogTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
+        // As in ExecuteReader, exit is reported only when entry was.
+        if (getRequestStreamStartTime != 0)
+          NativeMethods.SendToNDC_BridgeCore(tlsThrd1, opCodeInt64, 1, ProfilerHelper.ND_BE_NAME, -1, msClogTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
       }
       catch (Exception e)
       {
         int line1 = new System.Diagnostics.StackTrace(e, true).GetFrame(0).GetFileLineNumber();
         ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line1.ToString(), "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/IDbCommandCallout.cs", 239, "ExecuteNonQuery");
       }
+      failure?.Throw();
       return returnValue1;
     }
 

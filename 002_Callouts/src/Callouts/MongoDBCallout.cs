@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using ILRewriteProfilerHelper;
 namespace Callouts
@@ -53,15 +54,22 @@ namespace Callouts
       }
       ProfilerHelper.Log(2, "Before target method call of Execute", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/MongoDBcallout.cs", 77, "Execute");
       object returnValue1 = null;
+      ExceptionDispatchInfo failure = null;
       // This lookup expects exactly one public instance method named Execute. If several overloads
       // exist, GetMethod throws AmbiguousMatchException, and that throw is not caught.
       MethodInfo currMethod = ((type).GetMethod("Execute", BindingFlags.Public | BindingFlags.Instance));
       if (currMethod != null)
       {
         ProfilerHelper.Log(0, "currMethod not null.", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/MongoDBcallout.cs", 85, "Execute");
-        // Exceptions from the target arrive wrapped in TargetInvocationException and propagate, so
-        // no exit event is sent.
-        returnValue1 = currMethod.Invoke(_this, new Object[] { connection, arg3 });
+        // Exceptions from the target come unwrapped and are rethrown after the exit event.
+        try
+        {
+          returnValue1 = currMethod.Invoke(_this, BindingFlags.DoNotWrapExceptions, null, new Object[] { connection, arg3 }, null);
+        }
+        catch (Exception e)
+        {
+          failure = ExceptionDispatchInfo.Capture(e);
+        }
       }
       else
       {
@@ -88,6 +96,7 @@ namespace Callouts
         ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line1.ToString(), "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/MongoDBcallout.cs", 114, "Execute");
       }
 
+      failure?.Throw();
       return returnValue1;
     }
   }

@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Threading;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using ILRewriteProfilerHelper;
 namespace Callouts
 {
@@ -52,6 +53,7 @@ namespace Callouts
       }
       ProfilerHelper.Log(2, "Before target method call of ExecuteReader", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/NpgsqlCallout.cs", 77, "ExecuteReader");
       object returnValue1 = null;
+      ExceptionDispatchInfo failure = null;
       MethodInfo currentMethod = null;
       try
       {
@@ -63,9 +65,9 @@ namespace Callouts
 
         if (currentMethod != null)
         {
-          // Exceptions from the invoked reader are logged and swallowed, and the caller receives
-          // null.
-          returnValue1 = currentMethod.Invoke(_this, new Object[] { });
+          // Exceptions from the invoked reader are logged, and rethrown to the caller after the
+          // exit event.
+          returnValue1 = currentMethod.Invoke(_this, BindingFlags.DoNotWrapExceptions, null, new Object[] { }, null);
         }
         else
         {
@@ -77,6 +79,7 @@ namespace Callouts
       catch (Exception e)
       {
         ProfilerHelper.Log(0, "Exception in Npgsql : " + e.Message + "", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/NpgsqlCallout.cs", 106, "ExecuteReader");
+        failure = ExceptionDispatchInfo.Capture(e);
       }
       //Method exit for callee.
       try
@@ -97,6 +100,7 @@ namespace Callouts
         ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line1.ToString(), "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/NpgsqlCallout.cs", 126, "ExecuteReader");
       }
 
+      failure?.Throw();
       return returnValue1;
     }
   }

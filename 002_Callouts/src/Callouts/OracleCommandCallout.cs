@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 namespace Callouts
 {
@@ -31,8 +32,8 @@ namespace Callouts
 				ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "Callout is "+delta);
                 var tlsData = ILRewriteProfilerHelper.ProfilerHelper.HelperThreadLocal.getTlsData();
 				ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG,"After getting tlsdata in Wrapper of ExecuteReader.");
-				// A zero result skips the start report, so start stays 0 and the later duration
-				// equals the full epoch time in milliseconds.
+				// A zero result skips the start report and leaves start at 0, which then skips the
+				// end report too.
 				if (delta != 0)
 				{
 					var commandtext = (string)currentClass.GetProperty("CommandText").GetValue(This);
@@ -65,15 +66,22 @@ namespace Callouts
             }
             ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "Before target method call of ExecuteReader");
 			Object result = null;
+            ExceptionDispatchInfo failure = null;
             // Looked up by name with NonPublic|Instance only, so a public ExecuteReader overload
             // is never matched; if nothing matches, result stays null and null is returned.
             MethodInfo currMethod = currentClass.GetMethod("ExecuteReader", BindingFlags.NonPublic | BindingFlags.Instance);
             if (currMethod!=null)
             {
                 ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "currMethod not null.");
-                // Exceptions from the target arrive wrapped in TargetInvocationException and are
-                // not caught here.
-                result=currMethod.Invoke(This, new object[] { });
+                // Exceptions from the target come unwrapped and are rethrown after the end report.
+                try
+                {
+                    result=currMethod.Invoke(This, BindingFlags.DoNotWrapExceptions, null, new object[] { }, null);
+                }
+                catch (Exception e)
+                {
+                    failure = ExceptionDispatchInfo.Capture(e);
+                }
             }
             else
             {
@@ -88,14 +96,16 @@ namespace Callouts
                 long duration = end - start;
 				var tlsData = ILRewriteProfilerHelper.ProfilerHelper.HelperThreadLocal.getTlsData();
 				ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG,"After getting tlsdata in Wrapper of ExecuteReader.");
-                // The end report is sent even when the start report was skipped or failed.
-                ILRewriteProfilerHelper.NativeMethods.SendToNDC_BridgeCore(tlsData, functionId, 1, ILRewriteProfilerHelper.ProfilerHelper.ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
+                // The end report is sent only when the start report set start.
+                if (start != 0)
+                    ILRewriteProfilerHelper.NativeMethods.SendToNDC_BridgeCore(tlsData, functionId, 1, ILRewriteProfilerHelper.ProfilerHelper.ND_BE_NAME, -1, duration, (UInt64)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
             }
             catch (Exception e)
             {
                 int lineno = new StackTrace(e, true).GetFrame(0).GetFileLineNumber();
                 ILRewriteProfilerHelper.ProfilerHelper.Log(ILRewriteProfilerHelper.ProfilerHelper.LogLevel.DEBUG, "Exception in : " + e.Message + "------line no=" + lineno);
             }
+            failure?.Throw();
             return result;
         }
     }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Diagnostics.Tracing;
 using Microsoft.AspNetCore.Http;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Net.Http.Headers;
 using Microsoft.AspNetCore;
 
@@ -110,20 +111,25 @@ namespace Callouts
             ProfilerHelper.Log (0,"Before target method call of RunExecuteReader");
 
             object res = null;
+            ExceptionDispatchInfo failure = null;
 
             // The real method is the non-public instance RunExecuteReader of the runtime type of
             // @this that takes the four arguments above; the driver has other overloads of that
             // name. If none is found, res stays null and the start and end events are still
-            // reported.
+            // reported. The target's own exception is rethrown once the end event is sent.
             System.Reflection.MethodInfo currMethod = @type.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(m => m.Name == "RunExecuteReader" && m.GetParameters().Length == 4);
 
             if (currMethod != null)
             {
                 ProfilerHelper.Log(0, "currMethod not null.");
-                // Invoke wraps any exception from the target in a TargetInvocationException. This
-                // call is outside every try block, so the exception reaches the caller and the end
-                // event is never sent.
-                res = currMethod.Invoke(@this, new object[] { cmdBehavior, runBehavior, returnStream, method});
+                try
+                {
+                    res = currMethod.Invoke(@this, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { cmdBehavior, runBehavior, returnStream, method}, null);
+                }
+                catch (Exception e)
+                {
+                    failure = ExceptionDispatchInfo.Capture(e);
+                }
                 
             }
             else
@@ -147,10 +153,11 @@ namespace Callouts
 
                 ProfilerHelper.Log (0,"After getting tlsdata in Wrapper of RunExecuteReader.");
         
-                // Event type 1 closes the event type 0 opened before the call. It is sent with the
-                // same fi and the current managed thread id, and the call is synchronous, so both
-                // events come from one thread.
-                NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
+                // Event type 1 closes the event type 0 opened before the call, so it is sent only
+                // when that set startTime. It is sent with the same fi and the current managed
+                // thread id, and the call is synchronous, so both events come from one thread.
+                if (startTime != 0)
+                    NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
             }
             catch (Exception e)
             {
@@ -163,6 +170,7 @@ namespace Callouts
                     ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line.ToString());
             }
 
+            failure?.Throw();
             return res;
         }
 
@@ -234,13 +242,21 @@ namespace Callouts
             ProfilerHelper.Log (0,"Before target method call of ExecuteScalar");
 
             object res = null;
+            ExceptionDispatchInfo failure = null;
 
             System.Reflection.MethodInfo currMethod = @type.GetMethod("ExecuteScalar", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
             if (currMethod != null)
             {
                 ProfilerHelper.Log(0, "currMethod not null.");
-                res = currMethod.Invoke(@this, new object[]{});
+                try
+                {
+                    res = currMethod.Invoke(@this, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[]{}, null);
+                }
+                catch (Exception e)
+                {
+                    failure = ExceptionDispatchInfo.Capture(e);
+                }
                 
             }
             else
@@ -259,7 +275,8 @@ namespace Callouts
 
                 ProfilerHelper.Log (0,"After getting tlsdata in Wrapper of ExecuteScalar.");
         
-                NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
+                if (startTime != 0)
+                    NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
             }
             catch (Exception e)
             {
@@ -272,6 +289,7 @@ namespace Callouts
                     ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line.ToString());
             }
 
+            failure?.Throw();
             return res;
         }
 
@@ -333,11 +351,21 @@ namespace Callouts
             }
 
             object res = null;
+            ExceptionDispatchInfo failure = null;
 
             System.Reflection.MethodInfo currMethod = @type.GetMethod("ExecuteReader", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
             if (currMethod != null)
-                res = currMethod.Invoke( @this, new object[] {});
+            {
+                try
+                {
+                    res = currMethod.Invoke( @this, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] {}, null);
+                }
+                catch (Exception e)
+                {
+                    failure = ExceptionDispatchInfo.Capture(e);
+                }
+            }
             else
                 ProfilerHelper.Log(0, "Invoked method for ExecuteReader is null.");
 
@@ -348,7 +376,8 @@ namespace Callouts
                 long totalTime = endTime - startTime;
                 IntPtr tlsData = ProfilerHelper.HelperThreadLocal.getTlsData();
         
-                NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
+                if (startTime != 0)
+                    NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
             }
             catch (Exception e)
             {
@@ -361,6 +390,7 @@ namespace Callouts
                     ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line.ToString());
             }
 
+            failure?.Throw();
             return res;
         }
 
@@ -423,12 +453,13 @@ namespace Callouts
             }
 
             object res = null;
+            ExceptionDispatchInfo failure = null;
 
             try
             {
                 System.Reflection.MethodInfo currMethod = @type.GetMethod("ExecuteReader", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new Type[] { typeof(System.Data.CommandBehavior) }, null);
                 if (currMethod != null)
-                    res = currMethod.Invoke(@this, new object[] { (System.Data.CommandBehavior)cmdBehavior });
+                    res = currMethod.Invoke(@this, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] { (System.Data.CommandBehavior)cmdBehavior }, null);
                 else
                     ProfilerHelper.Log(0, "Invoked method for ExecuteReader is null.");
             }
@@ -441,6 +472,7 @@ namespace Callouts
                     var line = frame.GetFileLineNumber();
 
                     ProfilerHelper.Log(0, "Exception in target method for getResponse: " + e.Message + "------line no=" + line.ToString());
+                    failure = ExceptionDispatchInfo.Capture(e);
             }
 
             try
@@ -450,7 +482,8 @@ namespace Callouts
                 long totalTime = endTime - startTime;
                 IntPtr tlsData = ProfilerHelper.HelperThreadLocal.getTlsData();
         
-                NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
+                if (startTime != 0)
+                    NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
             }
             catch (Exception e)
             {
@@ -463,6 +496,7 @@ namespace Callouts
                     ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line.ToString());
             }
 
+            failure?.Throw();
             return res;
         }
 
@@ -532,6 +566,7 @@ namespace Callouts
             ProfilerHelper.Log (0,"Before target method call of ExecuteNonQuery");
 
             int res = (int) 0;
+            ExceptionDispatchInfo failure = null;
 
             System.Reflection.MethodInfo currMethod = @type.GetMethod("ExecuteNonQuery", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
@@ -540,7 +575,14 @@ namespace Callouts
                 ProfilerHelper.Log(0, "currMethod not null.");
                 // Invoke returns the int boxed as an object, and the cast unboxes it. When no
                 // method is found, 0 is returned as the affected row count.
-                res = (int) currMethod.Invoke( @this, new object[] {});
+                try
+                {
+                    res = (int) currMethod.Invoke( @this, System.Reflection.BindingFlags.DoNotWrapExceptions, null, new object[] {}, null);
+                }
+                catch (Exception e)
+                {
+                    failure = ExceptionDispatchInfo.Capture(e);
+                }
                 
             }
             else
@@ -559,7 +601,8 @@ namespace Callouts
 
                 ProfilerHelper.Log (0,"After getting tlsdata in Wrapper of ExecuteNonQuery.");
         
-                NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
+                if (startTime != 0)
+                    NativeMethods.SendToNDC_BridgeCore(tlsData, fi, 1, ProfilerHelper.ND_BE_NAME, -1, totalTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, 0, 0);
             }
             catch (Exception e)
             {
@@ -572,6 +615,7 @@ namespace Callouts
                     ProfilerHelper.Log(0, "Exception in : " + e.Message + "------line no=" + line.ToString());
             }
 
+            failure?.Throw();
             return res;
         }
     }

@@ -276,10 +276,9 @@ namespace ILRewriteProfilerHelper
                                         // nor logged.
                                         if(strFunctionName.EndsWith("System.Net.Http.HttpClient.SendAsync") || strFunctionName.EndsWith("System.Net.Http.HttpClientHandler.SendAsync") || strFunctionName.EndsWith("System.Net.Http.HttpClient.GetAsync"))
                                         {
-                                            // The direct cast throws if args1 is not an
-                                            // HttpRequestMessage. The outer catch turns that into
-                                            // a log line, and no report is sent.
-                                            HttpRequestMessage httpRequest =  (HttpRequestMessage)args1;
+                                            // SendAsync passes its request message; GetAsync its
+                                            // address, for which a GET message stands in.
+                                            HttpRequestMessage httpRequest =  getHttpClientRequest(args0, args1);
 
                                             if (httpRequest == null)
                                             {
@@ -435,7 +434,8 @@ namespace ILRewriteProfilerHelper
                                         // The direct cast throws if args1 is not a string, which
                                         // ends this exit in the outer catch with no report.
                                         string key = (string)args1;
-                                        string sResult = (string)args0.GetType().GetMethod("GetString").Invoke(args0, null);
+                                        byte[] cached = ((Microsoft.Extensions.Caching.Distributed.IDistributedCache)args0).Get(key);
+                                        string sResult = cached == null ? null : System.Text.Encoding.UTF8.GetString(cached);
 
                                         IntPtr lpnd_cookie = NativeMethods.SendToNDC_BridgeCore(tlsData, (uint)uniqueFunctionInfo, 1, ND_BE_NAME, -1, endTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, childThreadId);
                                         strspan = Marshal.PtrToStringAnsi(lpnd_cookie);

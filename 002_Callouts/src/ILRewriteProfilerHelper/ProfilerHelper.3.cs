@@ -155,6 +155,19 @@ namespace ILRewriteProfilerHelper
             return getBackendNameForUri(request.RequestUri, configBackendName);
         }
 
+        /// <summary>
+        /// The request of an HttpClient call: SendAsync's own message, or for GetAsync's string or
+        /// Uri a GET message to that address, taken against the client's BaseAddress when relative.
+        /// </summary>
+        private static HttpRequestMessage getHttpClientRequest(object client, object request)
+        {
+            if (request == null || request is HttpRequestMessage)
+                return (HttpRequestMessage)request;
+            Uri uri = request as Uri ?? new Uri((string)request, UriKind.RelativeOrAbsolute);
+            Uri baseAddress = (client as HttpClient)?.BaseAddress;
+            return new HttpRequestMessage(HttpMethod.Get, uri.IsAbsoluteUri || baseAddress == null ? uri : new Uri(baseAddress, uri));
+        }
+
         private static string connectionStringValue(DbConnectionStringBuilder builder, params string[] keys)
         {
             foreach (string key in keys)

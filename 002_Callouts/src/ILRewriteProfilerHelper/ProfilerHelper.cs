@@ -418,9 +418,7 @@ namespace ILRewriteProfilerHelper
                                                 // The four branches cover all combinations of inner
                                                 // exception and file info. "FileName" stands in when
                                                 // no line info is available, and "ExceptionCause:-"
-                                                // stands in when there is no inner exception. Only
-                                                // the last branch passes the bare method name
-                                                // instead of Class.Method.
+                                                // stands in when there is no inner exception.
                                                 if ((myexception.InnerException == null) && (fileName == null))
                                                 {
                                                     NativeMethods.sendStackTraceDetails(tlsData, myexception.StackTrace, "FileName", myexception.GetType().ToString(), ClassName.ToString(), myexception.Message, ClassMethod, fileLineNo, "ExceptionCause:-");
@@ -436,7 +434,7 @@ namespace ILRewriteProfilerHelper
                                                 }
                                                 else
                                                 {
-                                                    NativeMethods.sendStackTraceDetails(tlsData, myexception.StackTrace, fileName, myexception.GetType().ToString(), ClassName.ToString(), myexception.Message, MethodName.ToString(), fileLineNo, myexception.InnerException.ToString());
+                                                    NativeMethods.sendStackTraceDetails(tlsData, myexception.StackTrace, fileName, myexception.GetType().ToString(), ClassName.ToString(), myexception.Message, ClassMethod, fileLineNo, myexception.InnerException.ToString());
                                                 }
                                             }
                                         }
@@ -609,7 +607,7 @@ namespace ILRewriteProfilerHelper
                                             {
                                                 if (method.EndsWith("System.Net.Http.HttpClient.SendAsync") || method.EndsWith("System.Net.Http.HttpClientHandler.SendAsync") || method.EndsWith("System.Net.Http.HttpClient.GetAsync"))
                                                 {
-                                                    HttpRequestMessage requestMessage = (HttpRequestMessage)args1;
+                                                    HttpRequestMessage requestMessage = getHttpClientRequest(args0, args1);
                                                     if (requestMessage == null)
                                                     {
                                                         Log(0, "Enter:HttpRequestMessage passed null", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/ProfilerHelper.cs", 2150, "MgdEnteredFunction64");
@@ -719,12 +717,12 @@ namespace ILRewriteProfilerHelper
 							method.EndsWith("Microsoft.Extensions.Caching.Distributed.DistributedCacheExtensions.GetStringAsync"))
 				      {
 						// For the distributed-cache string helpers, the key is the second argument
-						// and args0 is the cache object. Its GetString method is invoked by
-						// reflection, so a cache type without a parameterless GetString makes
-						// GetMethod return null and the outer catch logs it.
+						// and args0 is the cache object. The key's value is read with the cache's
+						// own Get, as GetString reads it.
 						Type instanceObj = ((object)args1).GetType();
 						string key = (string)args1;
-						string value = (string)(((object)args0).GetType().GetMethod("GetString").Invoke(((object)args0), null));
+						byte[] cached = ((Microsoft.Extensions.Caching.Distributed.IDistributedCache)args0).Get(key);
+						string value = cached == null ? null : Encoding.UTF8.GetString(cached);
 						      if (instanceObj == null)
 						      {
 								      Log(0, "Enter:RedisCache object is passed null ", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/ProfilerHelper.cs", 2389, "MgdEnteredFunction64");
@@ -925,6 +923,7 @@ namespace ILRewriteProfilerHelper
                                  if (tlsData == IntPtr.Zero)
                                     break;
  
+                                    bool logEntrySent = false;
                                     try
                                     {
                                         // The native agent says which argument holds the log text,
@@ -984,6 +983,7 @@ namespace ILRewriteProfilerHelper
 
                                     IntPtr ptrNDCDataLog = NativeMethods.SendToNDC_BridgeCore(tlsData, azeroBasedFunctionID, 0, "", -1, aTimeStamp, (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,0,  null, null, aTimeStamp, 0);
                                     strspan = Marshal.PtrToStringAnsi(ptrNDCDataLog);
+                                    logEntrySent = true;
 
                                 }
                                     catch (Exception ex)
@@ -992,12 +992,14 @@ namespace ILRewriteProfilerHelper
                                         Log(0, "Exception Occurred: For method: [" + method + "] for thread id: [" + System.Threading.Thread.CurrentThread.ManagedThreadId + "] Exception: [" + ex.Message + "---line no="+tmp_lineno, "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/ProfilerHelper.cs", 2820, "MgdEnteredFunction64");
                                     }
 
-					 // This second record is sent after the try/catch whether or not the first
-					 // send succeeded, so a successful log call produces two records. This one
-					 // carries the method name as its text.
+					 // This second record, with the method name as its text, is sent only when
+					 // the try/catch failed before the first one was sent.
 					 IntPtr ptrNDCDataNone;
-					 ptrNDCDataNone = NativeMethods.SendToNDC_BridgeCore(tlsData, azeroBasedFunctionID, 0, method, -1, aTimeStamp, (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,0,  null, null , aTimeStamp, 0);
-					 strspan = Marshal.PtrToStringAnsi(ptrNDCDataNone);
+					 if (!logEntrySent)
+					 {
+					     ptrNDCDataNone = NativeMethods.SendToNDC_BridgeCore(tlsData, azeroBasedFunctionID, 0, method, -1, aTimeStamp, (ulong)System.Threading.Thread.CurrentThread.ManagedThreadId,0,  null, null , aTimeStamp, 0);
+					     strspan = Marshal.PtrToStringAnsi(ptrNDCDataNone);
+					 }
 
                                 break;
 
