@@ -434,8 +434,7 @@ namespace ILRewriteProfilerHelper
                                         // The direct cast throws if args1 is not a string, which
                                         // ends this exit in the outer catch with no report.
                                         string key = (string)args1;
-                                        byte[] cached = ((Microsoft.Extensions.Caching.Distributed.IDistributedCache)args0).Get(key);
-                                        string sResult = cached == null ? null : System.Text.Encoding.UTF8.GetString(cached);
+                                        string sResult = getCachedString(args0, key);
 
                                         IntPtr lpnd_cookie = NativeMethods.SendToNDC_BridgeCore(tlsData, (uint)uniqueFunctionInfo, 1, ND_BE_NAME, -1, endTime, (ulong)Thread.CurrentThread.ManagedThreadId, 0, null, null, childThreadId);
                                         strspan = Marshal.PtrToStringAnsi(lpnd_cookie);

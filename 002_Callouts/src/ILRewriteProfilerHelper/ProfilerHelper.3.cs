@@ -156,6 +156,16 @@ namespace ILRewriteProfilerHelper
         }
 
         /// <summary>
+        /// The string a distributed cache holds for key, read with the cache's own Get as
+        /// GetString reads it (GetString itself is instrumented, so its hooks don't call it).
+        /// </summary>
+        private static string getCachedString(object cache, string key)
+        {
+            byte[] cached = ((Microsoft.Extensions.Caching.Distributed.IDistributedCache)cache).Get(key);
+            return cached == null ? null : System.Text.Encoding.UTF8.GetString(cached);
+        }
+
+        /// <summary>
         /// The request of an HttpClient call: SendAsync's own message, or for GetAsync's string or
         /// Uri a GET message to that address, taken against the client's BaseAddress when relative.
         /// </summary>

@@ -721,8 +721,7 @@ namespace ILRewriteProfilerHelper
 						// own Get, as GetString reads it.
 						Type instanceObj = ((object)args1).GetType();
 						string key = (string)args1;
-						byte[] cached = ((Microsoft.Extensions.Caching.Distributed.IDistributedCache)args0).Get(key);
-						string value = cached == null ? null : Encoding.UTF8.GetString(cached);
+						string value = getCachedString(args0, key);
 						      if (instanceObj == null)
 						      {
 								      Log(0, "Enter:RedisCache object is passed null ", "/home/team/review_4.13.0/priteria/prod-src/core/netdiagnosticsagent/dotnetagent/agent/ProfilerHelperCoreLatest/ProfilerHelper.cs", 2389, "MgdEnteredFunction64");
